@@ -81,6 +81,9 @@ public class Cy4SDKBuilder
         if (options.AdaptiveDelay != null)
             _options.AdaptiveDelay = options.AdaptiveDelay;
 
+        if (!string.IsNullOrEmpty(options.KeyCacheEncryptionKeyId))
+            _options.KeyCacheEncryptionKeyId = options.KeyCacheEncryptionKeyId;
+
         return this;
     }
 

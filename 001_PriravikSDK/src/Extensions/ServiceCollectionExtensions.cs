@@ -33,7 +33,7 @@ public static class ServiceCollectionExtensions
         // Registers Cy4SDK as a typed client, so each resolution gets an HttpClient from the
         // shared factory while the config, hash generator and storage it receives are the
         // singletons above.
-        services.AddHttpClient<ICy4SDK, Cy4SDK>();
+        services.AddHttpClient<ICy4SDK, Cy4SDK>(CreateSdk);
 
         return services;
     }
@@ -51,7 +51,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(config);
         services.AddSingleton<IHashGenerator, DefaultHashGenerator>();
         services.AddSingleton<IStorageProvider, MemoryStorage>();
-        services.AddHttpClient<ICy4SDK, Cy4SDK>();
+        services.AddHttpClient<ICy4SDK, Cy4SDK>(CreateSdk);
 
         return services;
     }
@@ -77,8 +77,19 @@ public static class ServiceCollectionExtensions
         // through to FileStorage unchanged, and the instance is then reused for the container's
         // lifetime.
         services.AddSingleton<IStorageProvider>(sp => new FileStorage(configPath));
-        services.AddHttpClient<ICy4SDK, Cy4SDK>();
+        services.AddHttpClient<ICy4SDK, Cy4SDK>(CreateSdk);
 
         return services;
     }
+
+    /// <summary>
+    /// Cy4SDK's constructors are internal, so the typed client is built through the builder from the
+    /// registered config, hash generator and storage provider; the session store stays in memory.
+    /// </summary>
+    private static Cy4SDK CreateSdk(HttpClient httpClient, IServiceProvider services) => Cy4SDK.CreateBuilder()
+        .WithSdkConfig(services.GetRequiredService<SdkConfig>())
+        .WithHashGenerator(services.GetRequiredService<IHashGenerator>())
+        .WithStorage(services.GetRequiredService<IStorageProvider>(), new MemoryStorage())
+        .WithHttpClient(httpClient)
+        .Build();
 }

@@ -266,3 +266,261 @@ public class GetAccountTreeParams
     [JsonPropertyName("page_token")]
     public string? PageToken { get; set; }
 }
+
+/// <summary>
+/// The state of an account's pool of pre-created keys.
+/// </summary>
+public class KeyPoolDetails
+{
+    [JsonPropertyName("pool_size")]
+    public int PoolSize { get; set; }
+
+    [JsonPropertyName("available")]
+    public int Available { get; set; }
+}
+
+/// <summary>
+/// One account as the service holds it; the password never leaves the service.
+/// </summary>
+public class GetAccountDetail
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("org_id")]
+    public string? OrgId { get; set; }
+
+    [JsonPropertyName("owner_account_id")]
+    public string? OwnerAccountId { get; set; }
+
+    [JsonPropertyName("flags")]
+    public AccountFlags? Flags { get; set; }
+
+    [JsonPropertyName("govern")]
+    public int? Govern { get; set; }
+
+    [JsonPropertyName("rules")]
+    public RootRulesForAccount? Rules { get; set; }
+
+    [JsonPropertyName("key_pool")]
+    public KeyPoolDetails? KeyPool { get; set; }
+
+    [JsonPropertyName("manageable_by")]
+    public string? ManageableBy { get; set; }
+
+    [JsonPropertyName("linked_account_ids")]
+    public List<string>? LinkedAccountIds { get; set; }
+
+    [JsonPropertyName("max_get_keys")]
+    public int? MaxGetKeys { get; set; }
+
+    [JsonPropertyName("max_create_keys")]
+    public int? MaxCreateKeys { get; set; }
+}
+
+/// <summary>
+/// The accounts asked for.
+/// </summary>
+public class GetAccountsResponse
+{
+    [JsonPropertyName("accounts")]
+    public List<GetAccountDetail> Accounts { get; set; } = new();
+}
+
+/// <summary>
+/// An account below the root of the tree; depth 1 is owned directly by the root.
+/// </summary>
+public class GetAccountTreeDetail
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("owner_account_id")]
+    public string? OwnerAccountId { get; set; }
+
+    [JsonPropertyName("depth")]
+    public int Depth { get; set; }
+}
+
+/// <summary>
+/// One page of the accounts below the root account.
+/// </summary>
+public class GetAccountTreeResponse
+{
+    [JsonPropertyName("accounts")]
+    public List<GetAccountTreeDetail> Accounts { get; set; } = new();
+
+    /// <summary>
+    /// Null on the last page.
+    /// </summary>
+    [JsonPropertyName("next_page_token")]
+    public string? NextPageToken { get; set; }
+}
+
+/// <summary>
+/// Set one side: the grantee lists what was shared with it, the grantor what it shared.
+/// </summary>
+public class GetSharedAccountsParams
+{
+    [JsonPropertyName("grantee_account_id")]
+    public string? GranteeAccountId { get; set; }
+
+    [JsonPropertyName("grantor_account_id")]
+    public string? GrantorAccountId { get; set; }
+}
+
+/// <summary>
+/// One account grant: the grantee may use the keys of the grantor. Dates are Unix seconds.
+/// </summary>
+public class GetSharedAccountsDetail
+{
+    [JsonPropertyName("grantor_account_id")]
+    public string GrantorAccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("grantee_account_id")]
+    public string GranteeAccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("active")]
+    public bool Active { get; set; }
+
+    [JsonPropertyName("starts_on")]
+    public long? StartsOn { get; set; }
+
+    [JsonPropertyName("expires_on")]
+    public long? ExpiresOn { get; set; }
+}
+
+/// <summary>
+/// The account grants on the side asked for.
+/// </summary>
+public class GetSharedAccountsResponse
+{
+    [JsonPropertyName("accounts")]
+    public List<GetSharedAccountsDetail> Accounts { get; set; } = new();
+}
+
+/// <summary>
+/// Lists the organizations the grantor shared its keys with.
+/// </summary>
+public class GetSharedOrgsParams
+{
+    [JsonPropertyName("grantor_account_id")]
+    public string GrantorAccountId { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// One org grant: the organization may use the keys of the grantor. Dates are Unix seconds.
+/// </summary>
+public class GetSharedOrgDetail
+{
+    [JsonPropertyName("grantor_account_id")]
+    public string GrantorAccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("org_id")]
+    public string OrgId { get; set; } = string.Empty;
+
+    [JsonPropertyName("active")]
+    public bool Active { get; set; }
+
+    [JsonPropertyName("starts_on")]
+    public long? StartsOn { get; set; }
+
+    [JsonPropertyName("expires_on")]
+    public long? ExpiresOn { get; set; }
+}
+
+/// <summary>
+/// The org grants the grantor made.
+/// </summary>
+public class GetSharedOrgsResponse
+{
+    [JsonPropertyName("orgs")]
+    public List<GetSharedOrgDetail> Orgs { get; set; } = new();
+}
+
+/// <summary>
+/// The account removed by the request.
+/// </summary>
+public class DeleteAccountResponse
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("deleted")]
+    public bool Deleted { get; set; }
+}
+
+/// <summary>
+/// Moves an account under a new owner account.
+/// </summary>
+public class TransferAccountParams
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("target_account_id")]
+    public string TargetAccountId { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The transferred account with its former and its new owner.
+/// </summary>
+public class TransferAccountResult
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("previous_owner_account_id")]
+    public string? PreviousOwnerAccountId { get; set; }
+
+    [JsonPropertyName("owner_account_id")]
+    public string OwnerAccountId { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Sets an account's governance level, which slows its requests, for a while or until changed.
+/// </summary>
+public class GovernParams
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("governance_level")]
+    public int GovernanceLevel { get; set; }
+
+    /// <summary>
+    /// Null keeps the level until it is changed again.
+    /// </summary>
+    [JsonPropertyName("duration_seconds")]
+    public int? DurationSeconds { get; set; }
+
+    /// <summary>
+    /// Null is sent as an empty string.
+    /// </summary>
+    [JsonPropertyName("reason")]
+    public string? Reason { get; set; }
+
+    /// <summary>
+    /// Narrows the governance to one activation of the account; null covers all of them.
+    /// </summary>
+    [JsonPropertyName("activation_id")]
+    public string? ActivationId { get; set; }
+}
+
+/// <summary>
+/// The governance now in force on the account.
+/// </summary>
+public class GovernResponse
+{
+    [JsonPropertyName("account_id")]
+    public string AccountId { get; set; } = string.Empty;
+
+    [JsonPropertyName("governance_level")]
+    public int GovernanceLevel { get; set; }
+
+    /// <summary>
+    /// Unix seconds; null when the level holds until changed.
+    /// </summary>
+    [JsonPropertyName("expires_on")]
+    public long? ExpiresOn { get; set; }
+}

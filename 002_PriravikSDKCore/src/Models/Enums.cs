@@ -41,14 +41,14 @@ namespace Priravik.SDK.Core.Models
     public enum ResponseErrorMode
     {
         /// <summary>
-        /// Default serializes as an empty string, keeping it distinct from the named environments.
+        /// Disabled serializes as an empty string, keeping it distinct from the named environments.
         /// </summary>
         [JsonStringEnumMemberName("")]
-        Default,
+        Disabled,
         [JsonStringEnumMemberName("prod")]
         Prod,
         [JsonStringEnumMemberName("preprod")]
-        PreProd,
+        Preprod,
         [JsonStringEnumMemberName("cust-staging")]
         CustStaging
     }

@@ -223,3 +223,29 @@ public sealed record Q1ProtocolKeys(
         storage.SetItem("PRIRAVIK_client_dilithium_signing_key", ClientDilithiumSigningKey);
     }
 }
+
+/// <summary>
+/// Example: <c>new H1ProtocolKeys(ServerRsaVerifyingKey: "key", ClientRsaSigningKey: "key", ServerEncapsulationKey: "key", ClientDecapsulationKey: "key", ServerDilithiumVerifyingKey: "key", ClientDilithiumSigningKey: "key")</c>
+/// </summary>
+public sealed record H1ProtocolKeys(
+    string ServerRsaVerifyingKey,
+    string ClientRsaSigningKey,
+    string ServerEncapsulationKey,
+    string ClientDecapsulationKey,
+    string ServerDilithiumVerifyingKey,
+    string ClientDilithiumSigningKey) : ProtocolKeys
+{
+    /// <summary>
+    /// H1 carries both families, so it writes R1's RSA names and Q1's encapsulation and Dilithium
+    /// names, which is what FromStorage needs to rebuild it.
+    /// </summary>
+    public override void PersistTo(IStorageProvider storage)
+    {
+        storage.SetItem("PRIRAVIK_server_rsa_verifying_key", ServerRsaVerifyingKey);
+        storage.SetItem("PRIRAVIK_client_rsa_signing_key", ClientRsaSigningKey);
+        storage.SetItem("PRIRAVIK_server_encapsulation_key", ServerEncapsulationKey);
+        storage.SetItem("PRIRAVIK_client_decapsulation_key", ClientDecapsulationKey);
+        storage.SetItem("PRIRAVIK_server_dilithium_verifying_key", ServerDilithiumVerifyingKey);
+        storage.SetItem("PRIRAVIK_client_dilithium_signing_key", ClientDilithiumSigningKey);
+    }
+}

@@ -1032,7 +1032,7 @@ namespace Priravik.SDK.Http.Services
                             // The skip is reported before the Throw check, so the callback fires
                             // even when the field then throws.
                             ReportSkipped(options, target.Root, field.Selector, "missing_field");
-                            if (options.OnMissingField == JsonMissingFieldBehavior.Throw)
+                            if (options.OnMissingField == JsonMissingFieldBehavior.Error)
                             {
                                 throw new ValidationException(invalidParent
                                     ? $"Field \"{field.Selector}\" has an invalid parent under root \"{target.Root}\""
@@ -1044,7 +1044,7 @@ namespace Priravik.SDK.Http.Services
                         if (rawValue is not JsonValue rawJsonValue || !rawJsonValue.TryGetValue<string>(out var value))
                         {
                             ReportSkipped(options, target.Root, field.Selector, "non_string_value", rawValue);
-                            if (options.OnNonStringField == JsonNonStringFieldBehavior.Throw)
+                            if (options.OnNonStringField == JsonNonStringFieldBehavior.Error)
                                 throw new ValidationException($"Field \"{field.Selector}\" under root \"{target.Root}\" must be a string");
                             continue;
                         }
