@@ -123,6 +123,8 @@ namespace Priravik.SDK.Core.Models
     [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Priravik.SDK.Core.Models.JsonFieldConfig))]
     [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Priravik.SDK.Core.Models.JsonSkippedFieldInfo))]
     [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Priravik.SDK.Core.Models.PersistedRegionalRetryState))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Priravik.SDK.Core.Models.SumKeysResponse))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Priravik.SDK.Core.Models.TransferAccountResult))]
     [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull, PropertyNameCaseInsensitive = true)]
     internal partial class CoreJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {

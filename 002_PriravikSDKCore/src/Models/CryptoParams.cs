@@ -13,11 +13,10 @@ public class EncryptValueParams
     public ProtectionLevel Protection { get; set; }
     public EncodingType Encoding { get; set; }
     /// <summary>
-    /// A nomadic value carries its key id and levels in a wrapper, and needs IncludeChecksum. Both
-    /// default to true, as they do for a JSON field.
+    /// A nomadic value carries its key id and levels in a wrapper, and needs IncludeChecksum.
     /// </summary>
-    public bool Nomadic { get; set; } = true;
-    public bool IncludeChecksum { get; set; } = true;
+    public bool Nomadic { get; set; }
+    public bool IncludeChecksum { get; set; }
     /// <summary>
     /// Opts in to non-nomadic RLE under security C, which shares one keystream across values.
     /// </summary>
@@ -38,11 +37,8 @@ public class DecryptValueParams
     public SecurityLevel Security { get; set; }
     public ProtectionLevel Protection { get; set; }
     public EncodingType Encoding { get; set; }
-    /// <summary>
-    /// Default to true like EncryptValueParams, so a nomadic value decrypts with no parameters set.
-    /// </summary>
-    public bool Nomadic { get; set; } = true;
-    public bool IncludeChecksum { get; set; } = true;
+    public bool Nomadic { get; set; }
+    public bool IncludeChecksum { get; set; }
     /// <summary>
     /// Returned instead of throwing when decryption fails with a maskable error.
     /// </summary>

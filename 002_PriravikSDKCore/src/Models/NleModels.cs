@@ -30,8 +30,8 @@ public readonly struct NleControl
     public IReadOnlyList<string> KeyIds => _keyIds ?? [];
 
     /// <summary>
-    /// The private control: a constant derived from the material, taken once per row, or weighted
-    /// by the coefficients (the per-key <c>nle_private_offset</c>) when they are given.
+    /// The private control: the NLE value of the hex material, taken once per row, or weighted by
+    /// the coefficients (the per-key <c>nle_private_offset</c>) when they are given.
     /// </summary>
     public static NleControl Private(string material) => new(material, null, null);
 

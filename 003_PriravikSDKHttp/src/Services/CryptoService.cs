@@ -1029,7 +1029,7 @@ namespace Priravik.SDK.Http.Services
                     {
                         if (!TryResolveField(match, field.Segments, out var parent, out var key, out var rawValue, out var invalidParent))
                         {
-                            // The skip is reported before the Throw check, so the callback fires
+                            // The skip is reported before the Error check, so the callback fires
                             // even when the field then throws.
                             ReportSkipped(options, target.Root, field.Selector, "missing_field");
                             if (options.OnMissingField == JsonMissingFieldBehavior.Error)
