@@ -22,31 +22,54 @@ public class StreamingCsvReader
         // leaveOpen keeps the caller's stream open after reading.
         using var reader = new StreamReader(input, options.Encoding, options.DetectEncoding, options.BufferSize, leaveOpen: true);
         var pending = new StringBuilder();
+        var buffer = new char[options.BufferSize];
         long recordNumber = 0;
+        int read;
 
-        while (await reader.ReadLineAsync(ct).ConfigureAwait(false) is { } line)
+        // Lines are split on '\n' alone and read by hand, because ReadLine drops the line break,
+        // and a quoted field must keep the "\r\n" or lone '\r' it holds.
+        while ((read = await reader.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
         {
-            if (pending.Length == 0)
+            for (var i = 0; i < read; i++)
             {
-                if (options.SkipEmptyLines && string.IsNullOrWhiteSpace(line))
-                    continue;
-                pending.Append(line);
+                if (buffer[i] != '\n')
+                {
+                    pending.Append(buffer[i]);
+                }
+                else if (TakeRecord(pending, parser, options) is { } line)
+                {
+                    if (line.Length > 0 || !options.SkipEmptyLines)
+                        yield return parser.ParseLine(line, ++recordNumber);
+                }
+                else
+                {
+                    pending.Append('\n');
+                }
             }
-            else
-            {
-                // ReadLine drops the line break, so the one inside the quoted field is put back.
-                pending.Append('\n').Append(line);
-            }
-
-            var text = pending.ToString();
-            if (!parser.IsRecordComplete(text))
-                continue;
-
-            pending.Clear();
-            yield return parser.ParseLine(text, ++recordNumber);
         }
+
+        if (pending.Length > 0 && TakeRecord(pending, parser, options) is { Length: > 0 } last)
+            yield return parser.ParseLine(last, ++recordNumber);
 
         if (pending.Length > 0)
             throw new CsvException("Unterminated quoted field at end of input", recordNumber + 1);
+    }
+
+    /// <summary>
+    /// Takes the pending text as a record when its quotes are closed, without the '\r' of a
+    /// "\r\n" line end; a blank line under SkipEmptyLines comes back empty. Null means the record
+    /// goes on past this line break.
+    /// </summary>
+    private static string? TakeRecord(StringBuilder pending, CsvLineParser parser, CsvOptions options)
+    {
+        var text = pending.ToString();
+        var line = text.EndsWith('\r') ? text[..^1] : text;
+        if (options.SkipEmptyLines && string.IsNullOrWhiteSpace(line))
+            line = "";
+        else if (!parser.IsRecordComplete(line))
+            return null;
+
+        pending.Clear();
+        return line;
     }
 }

@@ -16,7 +16,7 @@ namespace Priravik.SDK.Http.Protocol;
 /// A version picks a secret source (none for R1, TOTP for T1 and T2, ML-KEM for Q1 and H1) and its
 /// signers (RSA for R1, T1 and H1, ML-DSA for Q1 and H1). The secret keys AES-256-GCM per direction;
 /// the signers sign the envelope. Every envelope binds the request id and carries a nonce, which the
-/// response must echo. The wire contract is written out in PROTOCOL.md.
+/// response must echo.
 /// </summary>
 internal static class ProtocolRouter
 {

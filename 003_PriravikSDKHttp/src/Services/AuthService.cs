@@ -169,12 +169,6 @@ internal class AuthService : IAuthService
 
     public async Task GetApiTokenAsync(CancellationToken ct = default)
     {
-        // A token that has not expired, with zero leeway, is reused and no request is sent.
-        if (!JwtValidation.HasExpired(_sdk.State.TokenExpiry, 0))
-        {
-            return;
-        }
-
         // Sync to the shared token state before planning the attempts.
         await _regionalRetry.SyncToCurrentTokenAsync().ConfigureAwait(false);
         // The generation is taken once, before any attempt. Latency records from this run are

@@ -11,14 +11,14 @@ public class CsvProcessorTests
     public async Task ReadsTransformsAndWritesRecords()
     {
         var processor = new CsvProcessor();
-        var input = "name,note\nann,\"line one\nline \"\"two\"\"\"\nbob,plain\n";
+        var input = "name,note\nann,\"line one\r\nline \"\"two\"\"\"\nbob,plain\n";
 
         var records = new List<CsvRecord>();
         await foreach (var record in processor.ReadAsync(Input(input)))
             records.Add(record);
 
         Assert.Equal(2, records.Count);
-        Assert.Equal("line one\nline \"two\"", records[0]["note"]);
+        Assert.Equal("line one\r\nline \"two\"", records[0]["note"]);
         Assert.Equal(2, records[1].RecordNumber);
 
         var output = new MemoryStream();
@@ -27,7 +27,7 @@ public class CsvProcessorTests
         await foreach (var record in processor.ReadAsync(new MemoryStream(output.ToArray())))
             reread.Add(record);
 
-        Assert.Equal(new[] { "ANN", "line one\nline \"two\"" }, reread[0].Values);
+        Assert.Equal(new[] { "ANN", "line one\r\nline \"two\"" }, reread[0].Values);
         Assert.Equal(new[] { "BOB", "plain" }, reread[1].Values);
     }
 
