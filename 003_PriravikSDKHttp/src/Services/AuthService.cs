@@ -448,7 +448,7 @@ internal class AuthService : IAuthService
 
     private async Task ResetTokenAsync()
     {
-        // The in-memory token is set to an empty string, not null. Expiry is left as it is.
+        // The in-memory token is set to an empty string, not null, which clears its expiry too.
         _sdk.State.Token = "";
         await _regionalRetry.ClearTokenAsync().ConfigureAwait(false);
         if (_sdk.StorageService.Policy.AutoSave)
