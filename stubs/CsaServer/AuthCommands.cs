@@ -19,6 +19,9 @@ internal static class AuthCommands
         commands["get_api_token"] = (call, payload) =>
         {
             CheckPassword(call.Caller, (string?)payload["password"]);
+            var flags = call.Caller.Details["flags"]!;
+            if ((bool?)flags["login_allowed"] == false || (bool?)flags["active"] == false)
+                throw new CsaError(403, "login is not allowed for this account");
             return new JsonObject { ["token"] = IssueToken(call.Server, call.Caller) };
         };
         commands["initiate_password_reset"] = InitiatePasswordReset;
@@ -60,7 +63,7 @@ internal static class AuthCommands
     {
         var email = (string?)body["email_address"] ?? "";
         var account = call.Caller;
-        if (account.OrgId != (string?)body["org_id"] || !string.Equals(account.Name, email.Trim(), StringComparison.OrdinalIgnoreCase))
+        if (!NamedByEmail(account, body))
             throw new CsaError(404, "no account with that email address");
         var token = HexEncoder.Encode(RandomNumberGenerator.GetBytes(32));
         lock (call.State.Sync)
@@ -85,6 +88,10 @@ internal static class AuthCommands
         }
         return new JsonObject();
     }
+
+    /// <summary>Whether the account is of the body's org and named by its email address.</summary>
+    internal static bool NamedByEmail(Account account, JsonObject body)
+        => account.OrgId == (string?)body["org_id"] && string.Equals(account.Name, ((string?)body["email_address"] ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
 
     private static void CheckPassword(Account account, string? passwordHash)
     {

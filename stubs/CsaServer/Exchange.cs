@@ -6,8 +6,8 @@ namespace CsaServer;
 
 public sealed partial class CsaServerApp
 {
-    /// <summary>How long a response poll waits for its result before it counts as early.</summary>
-    private static readonly TimeSpan ResultWait = TimeSpan.FromSeconds(5);
+    /// <summary>How long a response poll waits for its result before it counts as early: just under the SDK's 30 s per call.</summary>
+    private static readonly TimeSpan ResultWait = TimeSpan.FromSeconds(29);
 
     /// <summary>The commands that need no bearer token.</summary>
     private static readonly HashSet<string> AuthCommandNames = ["activate_client", "get_api_token", "initiate_password_reset", "confirm_password_reset"];
@@ -77,7 +77,11 @@ public sealed partial class CsaServerApp
                         ?? throw new CsaError(401, "unknown activation");
                 caller = !AuthCommandNames.Contains(command) ? AuthCommands.Authenticate(this, authorization)
                     : activation != null ? State.Accounts.GetValueOrDefault(activation.AccountId)
-                    : State.FindByHash((string?)body["account"]) ?? State.Accounts.GetValueOrDefault((string?)body["account_id"] ?? "");
+                    : State.FindByHash((string?)body["account"]) ?? State.Accounts.GetValueOrDefault((string?)body["account_id"] ?? "")
+                    // A reset asked for by email alone is for the account of the org named by that email.
+                    ?? (command == "initiate_password_reset" && body["account_id"] == null
+                        ? State.Accounts.Values.FirstOrDefault(a => !a.Deleted && AuthCommands.NamedByEmail(a, body)) ?? throw new CsaError(404, "no account with that email address")
+                        : null);
                 if (caller is not { Deleted: false })
                     throw new CsaError(401, "unknown account");
                 if (!AuthCommandNames.Contains(command) && caller.GovernedUntil > DateTimeOffset.UtcNow)

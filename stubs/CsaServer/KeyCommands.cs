@@ -171,7 +171,8 @@ internal static class KeyCommands
     /// <summary>The sum of the keys' NLE values times their coefficients (1 when none are sent), modulo 2^64.</summary>
     private static JsonNode SumKeys(Call call, JsonObject p)
     {
-        var ids = Ids(p["key_ids"]);
+        // Every id counts as sent, repeats included, each with the coefficient at its position.
+        var ids = p["key_ids"]?.AsArray().Select(n => (string)n!).ToList() ?? [];
         var coefficients = p["coefficients"]?.AsArray().Select(c => ulong.Parse((string)c!)).ToList();
         if (ids.Count == 0 || coefficients != null && coefficients.Count != ids.Count)
             throw new CsaError(400, "key_ids and coefficients must align");
