@@ -22,7 +22,7 @@ namespace Priravik.SDK.Core.Exceptions
     /// </summary>
     public class CryptoException : Cy4Exception
     {
-        public override string Code => "PRIRAVIK_CRYPTO";
+        public override string Code => ErrorCodes.Cy4KeyNotFound;
 
         public CryptoException(string message) : base(message)
         {

@@ -12,7 +12,7 @@ namespace Priravik.SDK.Core.Interfaces
         /// </summary>
         Task<ActivateClientResponse> ActivateClientAsync(CancellationToken ct = default);
         /// <summary>
-        /// Fetches a new token unless the current one has not expired.
+        /// Always fetches a new token, even when the current one has not expired.
         /// </summary>
         Task GetApiTokenAsync(CancellationToken ct = default);
         /// <summary>

@@ -60,7 +60,7 @@ public class CryptoTests(ServerFixture fixture) : IClassFixture<ServerFixture>
         var tampered = encrypted[..^70] + (encrypted[^70] == '0' ? '1' : '0') + encrypted[^69..];
 
         await Assert.ThrowsAnyAsync<Cy4Exception>(() => sdk.Crypto.DecryptValueAsync(tampered, new DecryptValueParams()));
-        Assert.Equal("***", await sdk.Crypto.DecryptValueAsync(tampered, new DecryptValueParams { Mask = "***" }));
+        Assert.Equal("***", await sdk.Crypto.DecryptValueAsync(encrypted.Replace(keyIds[0], Guid.NewGuid().ToString()), new DecryptValueParams { Mask = "***" }));
 
         await sdk.Keys.UpdateAsync(new UpdateKeysParams { KeyIds = keyIds, Flags = new KeyFlags { Retired = true } });
         sdk.Keys.EvictCachedKeys(keyIds);
