@@ -433,12 +433,9 @@ internal class AuthService : IAuthService
 
     private void UpdateConfig(ActivateClientResponseKeys keys)
     {
-        // Protocol keys are built only when a protocol version is configured. Without one, state
-        // keeps whatever keys it already had, while the config is still saved.
-        if (_sdk.Config.ProtocolVersion.HasValue)
-        {
-            _sdk.State.ProtocolKeys = ProtocolKeys.FromActivationKeys(keys, _sdk.Config.ProtocolVersion.Value);
-        }
+        // Without a configured protocol version the keys are built for T2, the version the
+        // activation request itself defaults to.
+        _sdk.State.ProtocolKeys = ProtocolKeys.FromActivationKeys(keys, _sdk.Config.ProtocolVersion ?? ProtocolVersion.T2);
 
         if (_sdk.StorageService.Policy.AutoSave)
         {

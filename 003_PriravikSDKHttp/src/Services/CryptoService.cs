@@ -196,6 +196,11 @@ namespace Priravik.SDK.Http.Services
             if (!string.IsNullOrEmpty(encryptedParts.Crc) && !NomadicEncryption.CrcCheck(encryptedParts))
                 throw new ValidationException("Decryption failed: CRC check failed");
 
+            // Under security A, a bare value past the ALE length limit was encrypted under C/E
+            // instead, as EncryptValueAsync falls back to them, so it is decrypted under them too.
+            if (security == SecurityLevel.A)
+                (security, protection) = ApplyAleFallback(security, protection, ByteConverter.StringToBytes(encoding.ToValue(), encryptedParts.Data));
+
             var diversifyContext = new DiversifyContext
             {
                 KeyId = keyId,
@@ -365,18 +370,6 @@ namespace Priravik.SDK.Http.Services
         {
             var keyBytes = HexEncoder.Decode(key.Key);
 
-            var diversifyContext = new DiversifyContext
-            {
-                KeyId = parameters.KeyId,
-                Security = parameters.Security.ToValue(),
-                Encoding = parameters.Encoding.ToValue(),
-                Protection = parameters.Protection.ToValue(),
-                NomadicVersion = null
-            };
-
-            var diversifiedKey = await DiversifyKeyAsync(keyBytes, diversifyContext, parameters.DiversifyFn).ConfigureAwait(false);
-            var cipherKey = DiversifiedKeyToCipherKey(parameters.Security, diversifiedKey);
-
             string dataHex;
             string? hmacHex = null;
 
@@ -395,6 +388,21 @@ namespace Priravik.SDK.Http.Services
             }
 
             var encryptedData = ByteConverter.StringToBytes(parameters.Encoding.ToValue(), dataHex);
+            // Under security A, data past the ALE length limit was encrypted under C/E instead, as
+            // EncryptRawAsync falls back to them, so the key is derived and used under them too.
+            var (security, protection) = ApplyAleFallback(parameters.Security, parameters.Protection, encryptedData);
+
+            var diversifyContext = new DiversifyContext
+            {
+                KeyId = parameters.KeyId,
+                Security = security.ToValue(),
+                Encoding = parameters.Encoding.ToValue(),
+                Protection = protection.ToValue(),
+                NomadicVersion = null
+            };
+
+            var diversifiedKey = await DiversifyKeyAsync(keyBytes, diversifyContext, parameters.DiversifyFn).ConfigureAwait(false);
+            var cipherKey = DiversifiedKeyToCipherKey(security, diversifiedKey);
 
             if (hmacHex != null)
             {
@@ -405,11 +413,11 @@ namespace Priravik.SDK.Http.Services
                     throw new CryptoException("Decryption failed: HMAC validation");
             }
 
-            var plaintext = Decrypt(parameters.Security, encryptedData, diversifiedKey);
+            var plaintext = Decrypt(security, encryptedData, diversifiedKey);
 
             // An empty plaintext skips padding removal. Raw values never carry a nomadic version,
             // so null is passed.
-            if (ShouldUsePadding(parameters.Protection) && plaintext.Length > 0)
+            if (ShouldUsePadding(protection) && plaintext.Length > 0)
                 plaintext = RandomPadding.RemoveRandomPadding(plaintext, null);
 
             return plaintext;
@@ -1088,10 +1096,9 @@ namespace Priravik.SDK.Http.Services
 
         private async Task ExecuteJsonEncryptWorkItemsAsync(List<RootWorkItem> items, CancellationToken ct, List<string>? precreatedKeyIds = null)
         {
-            var owners = GetJsonKeyAllocationOwners(items);
             // The precreated list is copied because ResolveEncryptKeyId removes ids from it as
-            // fields consume them.
-            var createdKeyIds = precreatedKeyIds?.ToList() ?? await CreateKeysForOwnersAsync(owners, ct).ConfigureAwait(false);
+            // fields consume them. Owners are resolved only when keys are created for them.
+            var createdKeyIds = precreatedKeyIds?.ToList() ?? await CreateKeysForOwnersAsync(GetJsonKeyAllocationOwners(items), ct).ConfigureAwait(false);
 
             foreach (var item in items)
             {

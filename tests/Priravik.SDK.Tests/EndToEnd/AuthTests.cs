@@ -23,6 +23,18 @@ public class AuthTests(ServerFixture fixture) : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task ActivatesAsT2WhenNoProtocolVersionIsConfigured()
+    {
+        await using var sdk = Cy4SDK.CreateBuilder().WithCredentials(fixture.Server.Endpoint, fixture.OrgId, fixture.Account, fixture.Password).WithMemoryStorage().Build();
+        sdk.Config.ProtocolVersion = null;
+
+        await sdk.Auth.ActivateClientAsync();
+        await sdk.EnsureAuthorizedAsync();
+
+        Assert.IsType<T2ProtocolKeys>(sdk.State.ProtocolKeys);
+    }
+
+    [Fact]
     public async Task RefreshesTokensAndRetriesAnotherRegionWhenOneIsMuted()
     {
         await using var sdk = await fixture.ConnectAsync(configure: b => b.WithRegionalRetry(new RegionalRetryPolicy { Regions = [CsaServerApp.DefaultRegion, "eu-1"] }));

@@ -32,11 +32,14 @@ public class CryptoTests(ServerFixture fixture) : IClassFixture<ServerFixture>
     [InlineData(SecurityLevel.S, ProtectionLevel.E, EncodingType.H, false)]
     [InlineData(SecurityLevel.C, ProtectionLevel.E, EncodingType.None, true)]
     [InlineData(SecurityLevel.G, ProtectionLevel.E, EncodingType.H, false)]
-    public async Task EncryptsAndDecryptsValues(SecurityLevel security, ProtectionLevel protection, EncodingType encoding, bool nomadic)
+    [InlineData(SecurityLevel.A, ProtectionLevel.ALE, EncodingType.H, false, 6)]
+    public async Task EncryptsAndDecryptsValues(SecurityLevel security, ProtectionLevel protection, EncodingType encoding, bool nomadic, int repeat = 1)
     {
         var (sdk, keyIds) = await ConnectWithKeysAsync(1);
         await using var _ = sdk;
-        var encrypted = await sdk.Crypto.EncryptValueAsync(Text, new EncryptValueParams
+        // Six copies of the text are past the ALE length limit, so security A falls back to C/E.
+        var text = string.Concat(Enumerable.Repeat(Text, repeat));
+        var encrypted = await sdk.Crypto.EncryptValueAsync(text, new EncryptValueParams
         {
             KeyId = keyIds[0], Security = security, Protection = protection, Encoding = encoding, Nomadic = nomadic, IncludeChecksum = true,
         });
@@ -47,7 +50,7 @@ public class CryptoTests(ServerFixture fixture) : IClassFixture<ServerFixture>
 
         Assert.DoesNotContain(Text, encrypted);
         Assert.Equal(nomadic, encrypted.StartsWith("cy4:"));
-        Assert.Equal(Text, decrypted);
+        Assert.Equal(text, decrypted);
     }
 
     [Fact]
@@ -74,7 +77,7 @@ public class CryptoTests(ServerFixture fixture) : IClassFixture<ServerFixture>
         var (sdk, keyIds) = await ConnectWithKeysAsync(1);
         await using var _ = sdk;
         var bytes = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
-        foreach (var (security, protection, encoding, checksum) in new[] { (SecurityLevel.G, ProtectionLevel.E, EncodingType.H, true), (SecurityLevel.S, ProtectionLevel.CLE, EncodingType.None, false) })
+        foreach (var (security, protection, encoding, checksum) in new[] { (SecurityLevel.G, ProtectionLevel.E, EncodingType.H, true), (SecurityLevel.S, ProtectionLevel.CLE, EncodingType.None, false), (SecurityLevel.A, ProtectionLevel.ALE, EncodingType.H, false) })
         {
             var encrypted = await sdk.Crypto.EncryptRawAsync(bytes, new EncryptRawParams { KeyId = keyIds[0], Security = security, Protection = protection, Encoding = encoding, IncludeChecksum = checksum });
             var decrypted = await sdk.Crypto.DecryptRawAsync(encrypted, new DecryptRawParams { KeyId = keyIds[0], Security = security, Protection = protection, Encoding = encoding, IncludeChecksum = checksum });
@@ -109,6 +112,10 @@ public class CryptoTests(ServerFixture fixture) : IClassFixture<ServerFixture>
         Assert.Equal("kept", encrypted["note"]);
         Assert.All(new[] { "name", "city", "age" }, f => Assert.NotEqual(row[f], encrypted[f]));
         Assert.Equal(row, decrypted);
+
+        // Keys handed in need no owner, so an SDK with no active account encrypts with them too.
+        sdk.Config.Account = "";
+        Assert.Equal(row, await sdk.Crypto.DecryptObjectAsync("people", await sdk.Crypto.EncryptObjectAsync("people", row, keyIds[1..])));
     }
 
     private static JsonConvertSchema JsonSchema(string cleKeyId) => new()
