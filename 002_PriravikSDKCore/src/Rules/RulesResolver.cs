@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Priravik.SDK.Core.Models.Rules;
 
@@ -90,14 +91,15 @@ internal static class RulesResolver
             return null;
 
         // Start is parsed with DateTime.Parse on every comparison, so a Start that does not parse
-        // throws here and aborts the whole resolution.
-        var activeSchedules = schedule.Where(s => DateTime.Parse(s.Start) <= asOf).ToList();
+        // throws here and aborts the whole resolution. A Start with a zone or offset is read as
+        // UTC, the clock asOf defaults to.
+        var activeSchedules = schedule.Where(s => DateTime.Parse(s.Start, null, DateTimeStyles.AdjustToUniversal) <= asOf).ToList();
         if (activeSchedules.Count == 0)
             return null;
 
         // Entries that share the latest Start leave the choice to the sort order, and
         // OrderByDescending is stable, so the first of them in the array wins.
-        var latest = activeSchedules.OrderByDescending(s => DateTime.Parse(s.Start)).First();
+        var latest = activeSchedules.OrderByDescending(s => DateTime.Parse(s.Start, null, DateTimeStyles.AdjustToUniversal)).First();
         return latest.Rules;
     }
 
@@ -106,11 +108,11 @@ internal static class RulesResolver
         if (schedule.Length == 0)
             return null;
 
-        var activeSchedules = schedule.Where(s => DateTime.Parse(s.Start) <= asOf).ToList();
+        var activeSchedules = schedule.Where(s => DateTime.Parse(s.Start, null, DateTimeStyles.AdjustToUniversal) <= asOf).ToList();
         if (activeSchedules.Count == 0)
             return null;
 
-        var latest = activeSchedules.OrderByDescending(s => DateTime.Parse(s.Start)).First();
+        var latest = activeSchedules.OrderByDescending(s => DateTime.Parse(s.Start, null, DateTimeStyles.AdjustToUniversal)).First();
         return latest.Rules;
     }
 

@@ -62,5 +62,23 @@ public class RulesTests
 
         Assert.Equal(["FR"], resolved.Geo!.Allow);
         Assert.Null(RulesResolver.GetCurrentOrgRules(org, new DateTime(2025, 1, 1)).Geo);
+
+        // A UTC start is compared as UTC on a machine in another zone too: at 03:00 UTC the June
+        // entries have started, though it is not yet 09:00 in Tokyo.
+        var account = RootRulesForAccount.FromScheduled([new ScheduledRuleSetForAccount { Start = "2026-06-01T00:00:00Z", Rules = { Ip = new IPAddressRulesForAccount { Allow = ["10.0.0.2"] } } }]);
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var early = RulesResolver.ResolveScheduledRuleSets(org, account, new DateTime(2026, 6, 1, 3, 0, 0, DateTimeKind.Utc));
+            Assert.Equal(["FR"], early.Geo!.Allow);
+            Assert.Equal(["10.0.0.2"], early.Ip!.Allow);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }
