@@ -14,19 +14,19 @@ public static class CryptoEnumExtensions
         SecurityLevel.C => "C",
         SecurityLevel.A => "A",
         SecurityLevel.G => "G",
-        _ => throw new ValidationException($"Invalid security level: {(int)security}")
+        _ => throw new ValidationException($"Invalid security level: {security}")
     };
 
     public static string ToValue(this ProtectionLevel protection) =>
         protection is >= ProtectionLevel.CLE and <= ProtectionLevel.E
             ? ((int)protection).ToString()
-            : throw new ValidationException($"Invalid protection level: {(int)protection}");
+            : throw new ValidationException($"Invalid protection level: {protection}");
 
     public static string ToValue(this EncodingType encoding) => encoding switch
     {
         EncodingType.None => "None",
         EncodingType.H => "H",
-        _ => throw new ValidationException($"Invalid encoding type: {(int)encoding}")
+        _ => throw new ValidationException($"Invalid encoding type: {encoding}")
     };
 
     public static SecurityLevel ParseSecurityLevel(this string value) => value?.ToUpperInvariant() switch

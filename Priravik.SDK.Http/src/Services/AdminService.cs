@@ -198,7 +198,7 @@ internal class AdminService : IAdminService
         if (parameters.LinkedAccountIds is not null)
         {
             payload["linked_account_ids"] = new JsonArray(
-                parameters.LinkedAccountIds.Select(id => JsonValue.Create(id) as JsonNode).ToArray());
+                parameters.LinkedAccountIds.Select(id => JsonValue.Create(id)).ToArray());
         }
 
         // Clearing takes precedence over a supplied value: when ClearMaxGetKeys is set, 0 is sent
@@ -239,7 +239,7 @@ internal class AdminService : IAdminService
         var payload = new JsonObject
         {
             ["account_id"] = parameters.AccountId,
-            ["access_accounts"] = new JsonArray(parameters.AccessAccounts.Select(a => JsonValue.Create(a) as JsonNode).ToArray()),
+            ["access_accounts"] = new JsonArray(parameters.AccessAccounts.Select(a => JsonValue.Create(a)).ToArray()),
             ["active"] = true,
         };
         if (starts is not null)
@@ -264,7 +264,7 @@ internal class AdminService : IAdminService
         var payload = new JsonObject
         {
             ["account_id"] = parameters.AccountId,
-            ["access_accounts"] = new JsonArray(parameters.AccessAccounts.Select(a => JsonValue.Create(a) as JsonNode).ToArray()),
+            ["access_accounts"] = new JsonArray(parameters.AccessAccounts.Select(a => JsonValue.Create(a)).ToArray()),
             ["active"] = false,
         };
         await _handler.Cy4FetchAsync<JsonObject, JsonObject>(payload, CsaSplitEndpoints.ACCOUNT_GRANTS, ct);
@@ -441,7 +441,7 @@ internal class AdminService : IAdminService
         var payload = new JsonObject
         {
             ["account_id"] = parameters.AccountId,
-            ["access_orgs"] = new JsonArray(parameters.AccessOrgs.Select(org => JsonValue.Create(org) as JsonNode).ToArray()),
+            ["access_orgs"] = new JsonArray(parameters.AccessOrgs.Select(org => JsonValue.Create(org)).ToArray()),
             ["active"] = active,
         };
         if (!includeWindow)

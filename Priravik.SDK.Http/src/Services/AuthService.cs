@@ -95,7 +95,7 @@ internal class AuthService : IAuthService
                 requestId,
                 ct);
 
-            var activateClientResponseWrapper = PayloadBuilder.Deserialize<CsaRawResponse>((string)rawResponse);
+            var activateClientResponseWrapper = PayloadBuilder.Deserialize<CsaRawResponse>(rawResponse);
             if (activateClientResponseWrapper == null || string.IsNullOrEmpty(activateClientResponseWrapper.Data))
             {
                 throw new ValidationException("Activate client failed - no data in response");
@@ -287,7 +287,7 @@ internal class AuthService : IAuthService
                 timeout ?? TimeSpan.FromSeconds(8),
                 ct).ConfigureAwait(false);
 
-        var response = PayloadBuilder.Deserialize<CsaRawResponse>((string)responseJson);
+        var response = PayloadBuilder.Deserialize<CsaRawResponse>(responseJson);
         if (response == null || string.IsNullOrEmpty(response.Data))
         {
             throw new ValidationException("Token request failed - no data in response");

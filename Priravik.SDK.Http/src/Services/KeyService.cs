@@ -276,7 +276,7 @@ internal class KeyService : IKeyService
         var uniqueIds = accountIds.Distinct().ToList();
         var requestParams = new JsonObject
         {
-            ["accounts"] = new JsonArray(uniqueIds.Select(id => (JsonNode)JsonValue.Create(id)!).ToArray())
+            ["accounts"] = new JsonArray(uniqueIds.Select(id => JsonValue.Create(id)).ToArray())
         };
 
         return await FetchAndCacheKeysAsync(requestParams, validateHash, ct);
@@ -288,7 +288,7 @@ internal class KeyService : IKeyService
         var uniqueIds = keyIds.Distinct().ToList();
         var requestParams = new JsonObject
         {
-            ["key_ids"] = new JsonArray(uniqueIds.Select(id => (JsonNode)JsonValue.Create(id)!).ToArray())
+            ["key_ids"] = new JsonArray(uniqueIds.Select(id => JsonValue.Create(id)).ToArray())
         };
 
         var csaResponse = await _handler.Cy4FetchAsync<GetKeyAttributesResponse, JsonObject>(
@@ -323,7 +323,7 @@ internal class KeyService : IKeyService
         var uniqueIds = accountIds.Distinct().ToList();
         var requestParams = new JsonObject
         {
-            ["accounts"] = new JsonArray(uniqueIds.Select(id => (JsonNode)JsonValue.Create(id)!).ToArray())
+            ["accounts"] = new JsonArray(uniqueIds.Select(id => JsonValue.Create(id)).ToArray())
         };
 
         var csaResponse = await _handler.Cy4FetchAsync<GetKeyAttributesResponse, JsonObject>(
@@ -604,7 +604,7 @@ internal class KeyService : IKeyService
 
         var fetchParams = new JsonObject
         {
-            ["key_ids"] = new JsonArray(keyIdsToFetch.Select(id => (JsonNode)JsonValue.Create(id)!).ToArray())
+            ["key_ids"] = new JsonArray(keyIdsToFetch.Select(id => JsonValue.Create(id)).ToArray())
         };
 
         var fetchedResponse = await FetchAndCacheKeysAsync(fetchParams, validateHash, ct);
@@ -620,7 +620,7 @@ internal class KeyService : IKeyService
         var fetchedLookup = (fetchedResponse.Results ?? Enumerable.Empty<KeyResponse>()).ToLookup(k => k.Id);
         var allKeys = keyIds.SelectMany(id =>
             (cachedKeyMap.TryGetValue(id, out var cachedKeys)
-                ? (IEnumerable<KeyResponse>)cachedKeys
+                ? cachedKeys
                 : Enumerable.Empty<KeyResponse>()
             ).Concat(fetchedLookup[id])
         ).ToList();

@@ -42,7 +42,7 @@ internal class ReportingService : IReportingService
 
         // A null metrics list becomes an empty JSON array, so the field is always present.
         var metricsArray = new JsonArray(
-            (parameters.Metrics ?? new List<string>()).Select(m => (JsonNode?)JsonValue.Create(m)).ToArray());
+            (parameters.Metrics ?? new List<string>()).Select(m => JsonValue.Create(m)).ToArray());
 
         var keys = new JsonObject
         {
