@@ -24,7 +24,7 @@ internal static class RulesResolver
     {
         // Each category is resolved on its own, so an org lock on one category never affects how
         // the others merge.
-        var resolved = new RuleSet
+        return new RuleSet
         {
             Rate = ResolveRateLimits(org.Rate, account.Rate),
             Time = ResolveTimeRules(org.Time, account.Time),
@@ -32,8 +32,6 @@ internal static class RulesResolver
             Ip = ResolveIpRules(org.Ip, account.Ip),
             GovernLimits = ResolveGovernLimits(org.GovernLimits, account.GovernLimits),
         };
-
-        return resolved;
     }
 
     /// <summary>
@@ -380,10 +378,7 @@ internal static class RulesResolver
 
             // The org values form the base and the account values are laid over them, which makes
             // account values win wherever they are set.
-            var merged = GovernLimitsFromOrg(org);
-            var overlay = GovernLimitsFromAccount(account);
-
-            return OverlayGovernLimits(merged, overlay);
+            return OverlayGovernLimits(GovernLimitsFromOrg(org), GovernLimitsFromAccount(account));
         }
 
         if (account != null)

@@ -236,12 +236,9 @@ internal class CsaSplitEndpointHandler : ICsaSplitEndpointHandler
         TimeSpan timeout,
         CancellationToken ct)
     {
-        // Skip authorization for the authentication endpoints themselves.
-        var isAuthEndpoint = IsAuthEndpoint(endpoint);
-
         // Authentication endpoints skip authorize, since authorizing may itself depend on these
         // calls.
-        if (!isAuthEndpoint)
+        if (!IsAuthEndpoint(endpoint))
         {
             await _authorize(ct).ConfigureAwait(false);
         }

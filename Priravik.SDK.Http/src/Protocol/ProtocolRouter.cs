@@ -48,9 +48,8 @@ internal static class ProtocolRouter
         byte[]? secret = null;
         if (suite.EncapsulationKey != null)
         {
-            var (ciphertext, shared) = MlKem.Encapsulate(HexEncoder.Decode(suite.EncapsulationKey));
+            (var ciphertext, secret) = MlKem.Encapsulate(HexEncoder.Decode(suite.EncapsulationKey));
             kemCiphertext = HexEncoder.Encode(ciphertext);
-            secret = shared;
         }
         else if (step != null)
         {

@@ -309,7 +309,7 @@ internal class AuthService : IAuthService
 
     private static bool IsRegionalRetryable(Exception error, CancellationToken ct)
     {
-        var retryable = error switch
+        return error switch
         {
             // Only CSA timeouts are retried.
             CsaException ex => ex.StatusCode == 408,
@@ -317,7 +317,6 @@ internal class AuthService : IAuthService
             OperationCanceledException => !ct.IsCancellationRequested,
             _ => false
         };
-        return retryable;
     }
 
     public async Task ConfirmPasswordResetAsync(

@@ -1119,12 +1119,9 @@ namespace Priravik.SDK.Http.Services
                 foreach (var field in item.Fields)
                 {
                     var keyId = ResolveEncryptKeyId(field, createdKeyIds, ref rleKeyId);
-                    var parent = field.Parent;
-                    var key = field.Key;
-                    var value = field.Value;
 
                     var encrypted = await EncryptValueAsync(
-                        value,
+                        field.Value,
                         new EncryptValueParams
                         {
                             KeyId = keyId,
@@ -1137,7 +1134,7 @@ namespace Priravik.SDK.Http.Services
                         ct
                     ).ConfigureAwait(false);
 
-                    parent[key] = encrypted;
+                    field.Parent[field.Key] = encrypted;
                 }
 
                 // The RLE key is per root; the next work item takes a fresh one.
@@ -1162,12 +1159,8 @@ namespace Priravik.SDK.Http.Services
 
             foreach (var field in items.SelectMany(item => item.Fields))
             {
-                var parent = field.Parent;
-                var key = field.Key;
-                var aad = field.Value;
-
                 var decrypted = await DecryptValueAsync(
-                    aad,
+                    field.Value,
                     new DecryptValueParams
                     {
                         KeyId = field.Config.KeyId,
@@ -1181,7 +1174,7 @@ namespace Priravik.SDK.Http.Services
                     ct
                 ).ConfigureAwait(false);
 
-                parent[key] = decrypted;
+                field.Parent[field.Key] = decrypted;
             }
         }
 

@@ -456,8 +456,7 @@ internal class KeyService : IKeyService
 
     public async Task<KeyStatsResponse> GetStatsAsync(CancellationToken ct = default)
     {
-        var requestParams = new JsonObject();
-        var response = await _handler.Cy4FetchAsync<KeyStatsResponse, JsonObject>(requestParams, CsaSplitEndpoints.GET_KEY_STATS, ct);
+        var response = await _handler.Cy4FetchAsync<KeyStatsResponse, JsonObject>(new JsonObject(), CsaSplitEndpoints.GET_KEY_STATS, ct);
         return response.Data;
     }
 
@@ -469,7 +468,7 @@ internal class KeyService : IKeyService
         }
         if (parameters.KeyIds.Count > 10000)
         {
-            throw new ValidationException($"sum_keys supports a maximum of {10000} key IDs per request.");
+            throw new ValidationException("sum_keys supports a maximum of 10000 key IDs per request.");
         }
         if (parameters.Coefficients != null && parameters.Coefficients.Count != parameters.KeyIds.Count)
         {
@@ -692,9 +691,7 @@ internal class KeyService : IKeyService
         {
             await _regionalRetryManager.RecordWinAsync(execution.WinningRegion, regionalGeneration).ConfigureAwait(false);
         }
-        var csaResponse = execution.Value;
-
-        var keysResponse = csaResponse.Data;
+        var keysResponse = execution.Value.Data;
 
         // Validate hashes if requested
         if (validateHash && keysResponse.Results?.Count > 0)
