@@ -150,11 +150,11 @@ public partial class SchemaValidator
         }
 
         // Only fields whose Active is exactly false are counted.
-        var inactiveFields = table.Values.Count(f => f.Active == false);
+        var inactiveFieldCount = table.Values.Count(f => f.Active == false);
 
-        if (inactiveFields > 0)
+        if (inactiveFieldCount > 0)
         {
-            result.Info.Add($"Table '{tableName}' has {inactiveFields} inactive encrypted fields");
+            result.Info.Add($"Table '{tableName}' has {inactiveFieldCount} inactive encrypted fields");
         }
 
         // The comparison is strict: a table with exactly 50 fields gets no warning, and one with
@@ -219,7 +219,7 @@ public partial class SchemaValidator
         }
 
         if (protection == ProtectionLevel.CLE &&
-            security is not (SecurityLevel.None or SecurityLevel.S))
+            security is not (SecurityLevel.C or SecurityLevel.S))
         {
             result.Errors.Add($"CLE protection requires security level S or C on field '{resolvedName}'");
         }

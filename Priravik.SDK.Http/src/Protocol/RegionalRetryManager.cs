@@ -58,7 +58,7 @@ internal sealed class RegionalRetryManager
     }
 
     /// <summary>Records the region the default endpoint answered from, success or failure.</summary>
-    public Task RecordLatencyAsync(string? region, long generation, CancellationToken ct = default)
+    public Task RecordDefaultRegionAsync(string? region, long generation, CancellationToken ct = default)
         => UpdateAsync(region, generation, (state, r) => state.DefaultRegion = r, ct);
 
     /// <summary>Pins the region that won a failover, so later calls go there first.</summary>

@@ -188,18 +188,18 @@ internal class AuthService : IAuthService
                     // error. Attempts sent to a chosen region record nothing.
                     if (route.Region == null)
                     {
-                        await _regionalRetry.RecordLatencyAsync(response.CsaRegion, tokenGeneration).ConfigureAwait(false);
+                        await _regionalRetry.RecordDefaultRegionAsync(response.CsaRegion, tokenGeneration).ConfigureAwait(false);
                     }
                     return response;
                 }
                 catch (CsaException ex) when (route.Region == null)
                 {
-                    await _regionalRetry.RecordLatencyAsync(ex.CsaRegion, tokenGeneration).ConfigureAwait(false);
+                    await _regionalRetry.RecordDefaultRegionAsync(ex.CsaRegion, tokenGeneration).ConfigureAwait(false);
                     throw;
                 }
                 catch (TransportException ex) when (route.Region == null)
                 {
-                    await _regionalRetry.RecordLatencyAsync(ex.CsaRegion, tokenGeneration).ConfigureAwait(false);
+                    await _regionalRetry.RecordDefaultRegionAsync(ex.CsaRegion, tokenGeneration).ConfigureAwait(false);
                     throw;
                 }
             },

@@ -255,11 +255,11 @@ namespace Priravik.SDK.Http.Services
         }
 
         /// <summary>
-        /// C and E are the protections that use a fresh key per value. See the JSON key allocation,
+        /// ALE and E are the protections that use a fresh key per value. See the JSON key allocation,
         /// which creates one key per C or E field.
         /// </summary>
         internal static bool IsSingleUseProtection(ProtectionLevel protection) =>
-            protection == ProtectionLevel.C || protection == ProtectionLevel.E;
+            protection == ProtectionLevel.ALE || protection == ProtectionLevel.E;
 
         /// <summary>
         /// Encrypts raw bytes and returns a string.
@@ -370,8 +370,8 @@ namespace Priravik.SDK.Http.Services
         {
             var keyBytes = HexEncoder.Decode(key.Key);
 
-            string dataHex;
-            string? hmacHex = null;
+            string encodedData;
+            string? encodedHmac = null;
 
             if (parameters.IncludeChecksum)
             {
@@ -379,15 +379,15 @@ namespace Priravik.SDK.Http.Services
                 // otherwise. The data is everything before that split point.
                 var hmacLength = parameters.Encoding == EncodingType.H ? 64 : 32;
                 var splitPoint = encrypted.Length - hmacLength;
-                dataHex = encrypted.Substring(0, splitPoint);
-                hmacHex = encrypted.Substring(splitPoint);
+                encodedData = encrypted.Substring(0, splitPoint);
+                encodedHmac = encrypted.Substring(splitPoint);
             }
             else
             {
-                dataHex = encrypted;
+                encodedData = encrypted;
             }
 
-            var encryptedData = ByteConverter.StringToBytes(parameters.Encoding.ToValue(), dataHex);
+            var encryptedData = ByteConverter.StringToBytes(parameters.Encoding.ToValue(), encodedData);
             // Under security A, data past the ALE length limit was encrypted under C/E instead, as
             // EncryptRawAsync falls back to them, so the key is derived and used under them too.
             var (security, protection) = ApplyAleFallback(parameters.Security, parameters.Protection, encryptedData);
@@ -404,9 +404,9 @@ namespace Priravik.SDK.Http.Services
             var diversifiedKey = await DiversifyKeyAsync(keyBytes, diversifyContext, parameters.DiversifyFn).ConfigureAwait(false);
             var cipherKey = DiversifiedKeyToCipherKey(security, diversifiedKey);
 
-            if (hmacHex != null)
+            if (encodedHmac != null)
             {
-                var expectedHmac = ByteConverter.StringToBytes(parameters.Encoding.ToValue(), hmacHex);
+                var expectedHmac = ByteConverter.StringToBytes(parameters.Encoding.ToValue(), encodedHmac);
                 var actualHmac = HmacCalculator.ComputeHmacArray(encryptedData, cipherKey);
 
                 if (!ConstantTimeCompare.ConstantTimeArrayCompare(expectedHmac, actualHmac))
@@ -615,17 +615,17 @@ namespace Priravik.SDK.Http.Services
 
         private static void ValidateSecurityProtection(SecurityLevel security, ProtectionLevel protection)
         {
-            if (protection == ProtectionLevel.A && security != SecurityLevel.S && security != SecurityLevel.C)
+            if (protection == ProtectionLevel.CLE && security != SecurityLevel.S && security != SecurityLevel.C)
             {
                 throw new ValidationException("CRYPTO_PROTECTION.CLE may only be used with CRYPTO_SECURITY.S or CRYPTO_SECURITY.C.");
             }
 
-            if (security == SecurityLevel.A && protection != ProtectionLevel.C)
+            if (security == SecurityLevel.A && protection != ProtectionLevel.ALE)
             {
                 throw new ValidationException("CRYPTO_SECURITY.A may only be used with CRYPTO_PROTECTION.ALE.");
             }
 
-            if (protection == ProtectionLevel.C && security != SecurityLevel.A)
+            if (protection == ProtectionLevel.ALE && security != SecurityLevel.A)
             {
                 throw new ValidationException("CRYPTO_PROTECTION.ALE may only be used with CRYPTO_SECURITY.A.");
             }
@@ -634,7 +634,7 @@ namespace Priravik.SDK.Http.Services
         private static void ValidateRawRle(bool nomadic, SecurityLevel security, ProtectionLevel protection, bool allowRawRle)
         {
             // Non-nomadic RLE under security C shares one keystream across values, so it is refused unless the caller opts in
-            if (!nomadic && protection == ProtectionLevel.B && security == SecurityLevel.C && !allowRawRle)
+            if (!nomadic && protection == ProtectionLevel.RLE && security == SecurityLevel.C && !allowRawRle)
             {
                 throw new ValidationException("Encryption failed: raw RLE under security C shares one keystream across the row; use nomadic RLE, security G or S, or set AllowRawRle");
             }
@@ -1107,7 +1107,7 @@ namespace Priravik.SDK.Http.Services
                 // This mirrors GetJsonKeyAllocationOwners, which lists the RLE owner first and
                 // then the E/C fields in field order. Reordering either side would hand keys to
                 // the wrong owners.
-                if (item.Fields.Any(field => field.Config.Protection == ProtectionLevel.B))
+                if (item.Fields.Any(field => field.Config.Protection == ProtectionLevel.RLE))
                 {
                     if (createdKeyIds.Count == 0)
                         throw new ValidationException("Not enough RLE keys created");
@@ -1184,7 +1184,7 @@ namespace Priravik.SDK.Http.Services
 
             foreach (var item in items)
             {
-                var rleFields = item.Fields.Where(field => field.Config.Protection == ProtectionLevel.B).ToList();
+                var rleFields = item.Fields.Where(field => field.Config.Protection == ProtectionLevel.RLE).ToList();
                 if (rleFields.Count > 0)
                 {
                     // Every RLE field in one root shares one key, so they must all resolve to one
@@ -1199,7 +1199,7 @@ namespace Priravik.SDK.Http.Services
                 // root with two RLE fields and three E fields yields four entries, one RLE and
                 // three E.
                 owners.AddRange(item.Fields
-                    .Where(field => field.Config.Protection == ProtectionLevel.E || field.Config.Protection == ProtectionLevel.C)
+                    .Where(field => field.Config.Protection == ProtectionLevel.E || field.Config.Protection == ProtectionLevel.ALE)
                     .Select(ResolveJsonKeyOwner));
             }
 
@@ -1219,13 +1219,13 @@ namespace Priravik.SDK.Http.Services
         {
             switch (field.Config.Protection)
             {
-                case ProtectionLevel.A:
+                case ProtectionLevel.CLE:
                     if (string.IsNullOrEmpty(field.Config.KeyId))
                         throw new ValidationException($"keyId is required for CLE field \"{field.Selector}\"");
                     return field.Config.KeyId!;
 
                 case ProtectionLevel.E:
-                case ProtectionLevel.C:
+                case ProtectionLevel.ALE:
                 {
                     if (createdKeyIds.Count == 0)
                         throw new ValidationException($"Not enough {field.Config.Protection} keys created");
@@ -1235,7 +1235,7 @@ namespace Priravik.SDK.Http.Services
                     return keyId;
                 }
 
-                case ProtectionLevel.B:
+                case ProtectionLevel.RLE:
                 {
                     // A null rleKeyId only happens when no shared key was preassigned. In that
                     // case the first RLE field pops one and the rest of the item reuses it through
@@ -1505,10 +1505,10 @@ namespace Priravik.SDK.Http.Services
         }
 
         /// <summary>
-        /// Only E and B add random padding; A and C encrypt the data as is.
+        /// Only E and RLE add random padding; CLE and ALE encrypt the data as is.
         /// </summary>
         private static bool ShouldUsePadding(ProtectionLevel protection) =>
-            protection == ProtectionLevel.E || protection == ProtectionLevel.B;
+            protection == ProtectionLevel.E || protection == ProtectionLevel.RLE;
 
         /// <summary>
         /// Security G draws its padding material from the diversified key; the other levels use none.

@@ -669,18 +669,18 @@ internal class KeyService : IKeyService
                     // count only as wins.
                     if (route.Region == null)
                     {
-                        await _regionalRetryManager.RecordLatencyAsync(result.CsaRegion, regionalGeneration).ConfigureAwait(false);
+                        await _regionalRetryManager.RecordDefaultRegionAsync(result.CsaRegion, regionalGeneration).ConfigureAwait(false);
                     }
                     return result;
                 }
                 catch (CsaException error) when (route.Region == null)
                 {
-                    await _regionalRetryManager.RecordLatencyAsync(error.CsaRegion, regionalGeneration).ConfigureAwait(false);
+                    await _regionalRetryManager.RecordDefaultRegionAsync(error.CsaRegion, regionalGeneration).ConfigureAwait(false);
                     throw;
                 }
                 catch (TransportException error) when (route.Region == null)
                 {
-                    await _regionalRetryManager.RecordLatencyAsync(error.CsaRegion, regionalGeneration).ConfigureAwait(false);
+                    await _regionalRetryManager.RecordDefaultRegionAsync(error.CsaRegion, regionalGeneration).ConfigureAwait(false);
                     throw;
                 }
             },

@@ -15,9 +15,9 @@ public static class NomadicEncryption
     public static string WrapNomadic(
         string value, string keyId, string security, string encoding, string protection, bool includeChecksum, string version)
     {
-        var flag = includeChecksum ? "1" : "0";
-        var crc = Crc(version, security, encoding, protection, flag, keyId, value);
-        return $"{Prefix}{version}:{security}:{encoding}:{protection}:{flag}:{keyId}:{crc}:{value}";
+        var checksumFlag = includeChecksum ? "1" : "0";
+        var crc = Crc(version, security, encoding, protection, checksumFlag, keyId, value);
+        return $"{Prefix}{version}:{security}:{encoding}:{protection}:{checksumFlag}:{keyId}:{crc}:{value}";
     }
 
     /// <summary>
