@@ -553,8 +553,8 @@ internal class CsaSplitEndpointHandler : ICsaSplitEndpointHandler
 
     private static bool IsAuthEndpoint(SplitEndpoint endpoint)
     {
-        // The match uses == on SplitEndpoint, a class that does not override equality in the code
-        // shown. A descriptor counts as an auth endpoint only if it is one of these exact
+        // The match uses == on SplitEndpoint, a class that does not override equality. A
+        // descriptor counts as an auth endpoint only if it is one of these exact
         // CsaSplitEndpoints instances.
         return endpoint == CsaSplitEndpoints.ACTIVATE_CLIENT ||
                endpoint == CsaSplitEndpoints.TOKEN ||
