@@ -16,7 +16,7 @@ internal sealed record RegionalRetryResult<T>(T Value, string? WinningRegion);
 internal sealed class RegionalRetryExecutor
 {
     /// <summary>A regional attempt without a policy timeout gets this one.</summary>
-    private static readonly TimeSpan DefaultRegionalTimeout = TimeSpan.FromSeconds(8);
+    internal static readonly TimeSpan DefaultRegionalTimeout = TimeSpan.FromSeconds(8);
 
     private readonly RegionalRetryPolicy _policy;
 

@@ -284,7 +284,7 @@ internal class AuthService : IAuthService
                 bareBody,
                 requestId,
                 UrlBuilder.GetRegionalApiEndpoint(_sdk.Config.ApiEndpoint, region),
-                timeout ?? TimeSpan.FromSeconds(8),
+                timeout ?? RegionalRetryExecutor.DefaultRegionalTimeout,
                 ct).ConfigureAwait(false);
 
         var response = PayloadBuilder.Deserialize<CsaRawResponse>(responseJson);
